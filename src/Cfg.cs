@@ -1,11 +1,8 @@
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using MelonLoader;
 using System;
-using Il2CppInterop.Runtime.Injection;
 using UnityEngine.UI;
-using TMPro;
 
 namespace CustomMusic
 {

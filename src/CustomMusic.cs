@@ -1,6 +1,5 @@
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using MelonLoader;
 using System;
 using System.IO;
@@ -8,9 +7,7 @@ using System.Text;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using Il2CppInterop.Runtime.Injection;
 using UnityEngine.UI;
-using TMPro;
 
 namespace CustomMusic
 {

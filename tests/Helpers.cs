@@ -1,0 +1,121 @@
+using System.Diagnostics;
+using System.Text;
+using MelonLoader.Utils;
+
+namespace CustomMusic.Tests;
+
+// In-process tests share the mod's static state, so they run one at a time.
+[CollectionDefinition("InProcess", DisableParallelization = true)]
+public class InProcessCollection { }
+
+internal static class Wav
+{
+    // A RIFF/WAVE file of raw sample bytes; extensible files carry the format as their subformat.
+    public static void Write(string path, int format, int channels, int rate, int bits, byte[] data, bool extensible = false)
+    {
+        using var bw = new BinaryWriter(File.Create(path));
+        int fmtLen = extensible ? 40 : 16;
+        bw.Write(Encoding.ASCII.GetBytes("RIFF"));
+        bw.Write(4 + 8 + fmtLen + 8 + data.Length);
+        bw.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+        bw.Write(fmtLen);
+        bw.Write((short)(extensible ? 0xFFFE : format));
+        bw.Write((short)channels);
+        bw.Write(rate);
+        bw.Write(rate * channels * bits / 8);
+        bw.Write((short)(channels * bits / 8));
+        bw.Write((short)bits);
+        if (extensible)
+        {
+            bw.Write((short)22);
+            bw.Write((short)bits);
+            bw.Write(0);
+            bw.Write((short)format);
+            bw.Write(new byte[14]);
+        }
+        bw.Write(Encoding.ASCII.GetBytes("data"));
+        bw.Write(data.Length);
+        bw.Write(data);
+    }
+
+    // A 16-bit mono 8 kHz tone.
+    public static void Tone(string path, double seconds)
+    {
+        var data = new byte[(int)(8000 * seconds) * 2];
+        for (int i = 0; i < data.Length / 2; i++)
+            BitConverter.TryWriteBytes(data.AsSpan(i * 2), (short)(8000 * Math.Sin(i * 0.3)));
+        Write(path, 1, 1, 8000, 16, data);
+    }
+}
+
+internal sealed class TempDir : IDisposable
+{
+    public readonly string Root = Directory.CreateTempSubdirectory("cm").FullName;
+    public string Music => Path.Combine(Root, "UserData", "CustomMusic");
+
+    public TempDir() => Directory.CreateDirectory(Music);
+
+    public string File(string name) => Path.Combine(Music, name);
+
+    // Points the stand-in MelonLoader at this folder, for code run in process.
+    public TempDir AsGameRoot()
+    {
+        MelonEnvironment.GameRootDirectory = Root;
+        TrackLibrary.Root = Music;
+        return this;
+    }
+
+    public void Dispose() => Directory.Delete(Root, true);
+}
+
+/// <summary>
+/// A fresh game folder with the built mod in Mods, run by the stand-in game on typed commands.
+/// </summary>
+internal sealed class Game : IDisposable
+{
+    private static readonly string TestBin = AppContext.BaseDirectory;
+    private readonly TempDir _dir = new TempDir();
+
+    public string Root => _dir.Root;
+    public string Music => _dir.Music;
+
+    public Game(params string[] tones)
+    {
+        Directory.CreateDirectory(Path.Combine(Root, "Mods"));
+        System.IO.File.Copy(Path.Combine(TestBin, "CustomMusic.dll"), Path.Combine(Root, "Mods", "CustomMusic.dll"));
+        foreach (string t in tones) Wav.Tone(File(t), 1.0);
+    }
+
+    public string File(string name) => _dir.File(name);
+
+    // [CustomMusic] settings written before the start, e.g. "Shuffle = false".
+    public Game Prefs(params string[] lines)
+    {
+        Directory.CreateDirectory(Path.Combine(Root, "UserData"));
+        System.IO.File.WriteAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg"),
+            "[CustomMusic]\n" + string.Join("\n", lines) + "\n");
+        return this;
+    }
+
+    public string Cfg => System.IO.File.ReadAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg"));
+
+    // Standard output and error in the order printed.
+    public string Run(params string[] commands)
+    {
+        // stubs/bin/<configuration>/net10.0, beside this test's own bin/<configuration>/net10.0
+        var bin = new DirectoryInfo(TestBin.TrimEnd('/'));
+        string repo = bin.Parent.Parent.Parent.Parent.FullName;
+        string game = Path.Combine(repo, "stubs", "bin", bin.Parent.Name, "net10.0", "StandInGame.dll");
+        var psi = new ProcessStartInfo("/bin/sh") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        foreach (string a in new[] { "-c", "exec dotnet \"$0\" \"$1\" 2>&1", game, Root }) psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi);
+        foreach (string c in commands) p.StandardInput.WriteLine(c);
+        p.StandardInput.Close();
+        string output = p.StandardOutput.ReadToEnd();
+        Assert.True(p.WaitForExit(120_000), "the game did not quit");
+        Assert.Equal(0, p.ExitCode);
+        return output;
+    }
+
+    public void Dispose() => _dir.Dispose();
+}
