@@ -79,11 +79,19 @@ internal sealed class Game : IDisposable
     public string Root => _dir.Root;
     public string Music => _dir.Music;
 
-    public Game(params string[] tones)
+    public Game()
     {
         Directory.CreateDirectory(Path.Combine(Root, "Mods"));
         System.IO.File.Copy(Path.Combine(TestBin, "CustomMusic.dll"), Path.Combine(Root, "Mods", "CustomMusic.dll"));
-        foreach (string t in tones) Wav.Tone(File(t), 1.0);
+    }
+
+    // An mp3 or ogg is the half-second test clip; a wav is a tone of the given length.
+    public Game Track(string name, double seconds = 1.0)
+    {
+        string ext = Path.GetExtension(name);
+        if (ext == ".wav") Wav.Tone(File(name), seconds);
+        else System.IO.File.Copy(Path.Combine(TestBin, "data", "tone" + ext), File(name));
+        return this;
     }
 
     public string File(string name) => _dir.File(name);
