@@ -388,9 +388,9 @@ namespace CustomMusic
         {
             MelonLogger.Msg("[CustomMusic] scene '" + sceneName + "'");
 
-            // Boot runs once, on the first scene. Without autoplay the first track is still
-            // loaded, but paused, so play works at once.
-            if (!_booted)
+            // Boot runs once, on the first scene while enabled. Without autoplay the first track
+            // is still loaded, but paused, so play works at once.
+            if (!_booted && Cfg.Enabled.Value)
             {
                 _booted = true;
                 if (TrackLibrary.Files.Count > 0)
@@ -448,7 +448,7 @@ namespace CustomMusic
             SwitchTrack(idx);
         }
 
-        /// <summary>Core track-switch: pause, eject if audible, load the new track paused.</summary>
+        /// <summary>Core track-switch: pause, eject if audible, load the new track (paused unless play is wanted with nothing open).</summary>
         public static void SwitchTrack(int idx)
         {
             if (idx < 0 || idx >= TrackLibrary.Files.Count) return;
@@ -460,18 +460,21 @@ namespace CustomMusic
             bool playingOrWaiting = (MciPlayer.IsOpen && MciPlayer.Mode == "playing") ||
                                     _waitingForInsert ||
                                     (WantPlay && !Paused);
+            // Play wanted with no device open (a failed load, a new scene, a rescan) goes on with
+            // the new track.
+            bool keepPlaying = WantPlay && !Paused && !MciPlayer.IsOpen;
             _waitingForInsert = false;
             _playbackActive = false;
-            WantPlay = false;
-            Paused = true;
+            WantPlay = keepPlaying;
+            Paused = !keepPlaying;
 
             if (MciPlayer.IsOpen) MciPlayer.Pause();
 
             if (playingOrWaiting)
                 CassetteSfx.PlayEject();
 
-            // A switched-to track is always loaded paused, so play has to be pressed again.
-            MelonCoroutines.Start(LoadAndPlay(idx, false));
+            // Otherwise a switched-to track is loaded paused, so play has to be pressed again.
+            MelonCoroutines.Start(LoadAndPlay(idx, keepPlaying));
         }
 
         /// <summary>Cassette button toggle: if playing - stop, if paused - start from where left off.</summary>
