@@ -107,8 +107,16 @@ internal sealed class Game : IDisposable
 
     public string Cfg => System.IO.File.ReadAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg"));
 
-    // Standard output and error in the order printed.
-    public string Run(params string[] commands)
+    private readonly StringBuilder _output = new StringBuilder();
+    private Process _process;
+
+    public string Output
+    {
+        get { lock (_output) return _output.ToString(); }
+    }
+
+    // Starts the stand-in game on typed commands; standard output and error are read as one.
+    public Game Start(params string[] commands)
     {
         // stubs/bin/<configuration>/net10.0, beside this test's own bin/<configuration>/net10.0
         var bin = new DirectoryInfo(TestBin.TrimEnd('/'));
@@ -116,14 +124,44 @@ internal sealed class Game : IDisposable
         string game = Path.Combine(repo, "stubs", "bin", bin.Parent.Name, "net10.0", "StandInGame.dll");
         var psi = new ProcessStartInfo("/bin/sh") { RedirectStandardInput = true, RedirectStandardOutput = true };
         foreach (string a in new[] { "-c", "exec dotnet \"$0\" \"$1\" 2>&1", game, Root }) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi);
-        foreach (string c in commands) p.StandardInput.WriteLine(c);
-        p.StandardInput.Close();
-        string output = p.StandardOutput.ReadToEnd();
-        Assert.True(p.WaitForExit(120_000), "the game did not quit");
-        Assert.Equal(0, p.ExitCode);
-        return output;
+        lock (_output) _output.Clear();
+        _process?.Dispose();
+        _process = Process.Start(psi);
+        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.BeginOutputReadLine();
+        foreach (string c in commands) _process.StandardInput.WriteLine(c);
+        return this;
     }
 
-    public void Dispose() => _dir.Dispose();
+    public void WaitFor(string text)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!Output.Contains(text))
+        {
+            Assert.True(clock.Elapsed.TotalSeconds < 60, "the game never printed: " + text);
+            Thread.Sleep(20);
+        }
+    }
+
+    // Ends the input, which quits the game, and returns all it printed.
+    public string Finish()
+    {
+        _process.StandardInput.Close();
+        Assert.True(_process.WaitForExit(120_000), "the game did not quit");
+        _process.WaitForExit();
+        Assert.Equal(0, _process.ExitCode);
+        return Output;
+    }
+
+    public string Run(params string[] commands) => Start(commands).Finish();
+
+    // The output cut where each show starts (at the plate's header): [0] is all before the first
+    // show, [n] is show n and what followed it.
+    public static string[] Screens(string output) => output.Split("SettingsLabel/SettingsText: Settings\n");
+
+    public void Dispose()
+    {
+        _process?.Dispose();
+        _dir.Dispose();
+    }
 }
