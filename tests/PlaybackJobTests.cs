@@ -28,7 +28,7 @@ public class PlaybackJobTests
         string first = game.Run("scene MainMenu", "wait 4", "click MusicTabButton", "show");
         Assert.Equal(2, Regex.Matches(first, "cached WAV").Count);
         Assert.Contains($"[winmm] open \"{game.File("c.wav")}\" type waveaudio", first);
-        Assert.Contains("'d.mp3' skipped, trying next", first);
+        Assert.Contains("[CustomMusic] playing 'a'", first[first.IndexOf("'d.mp3' skipped, trying next")..]);
         Assert.Matches(@"StatusLabel: \w.*\(bad: 1\)", first);
 
         string second = game.Run("scene MainMenu", "wait 1.5");
