@@ -448,7 +448,10 @@ namespace CustomMusic
             SwitchTrack(idx);
         }
 
-        /// <summary>Core track-switch: pause, eject if audible, load the new track (paused unless play is wanted with nothing open).</summary>
+        /// <summary>
+        /// Core track-switch: pause, eject if audible, load the new track paused (or playing, when
+        /// play is wanted with nothing open).
+        /// </summary>
         public static void SwitchTrack(int idx)
         {
             if (idx < 0 || idx >= TrackLibrary.Files.Count) return;
