@@ -38,7 +38,7 @@ namespace CustomMusic
         }
 
         // pre-size the sample buffer from the stream length
-        private static int InitialCapacity(long length, int channels)
+        internal static int InitialCapacity(long length, int channels)
         {
             if (length <= 0) return 1 << 20;
             long raw = length * channels;

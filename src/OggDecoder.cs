@@ -30,8 +30,7 @@ namespace CustomMusic
                 if (channels <= 0 || rate <= 0)
                     throw new InvalidDataException("bad Ogg stream");
 
-                long total = ogg.TotalSamples * channels;
-                var buf = new FloatBuffer(total > 0 && total < (32L << 20) ? (int)total : 1 << 20);
+                var buf = new FloatBuffer(Mp3Decoder.InitialCapacity(ogg.TotalSamples, channels));
                 // ReadSamples, like NLayer's, counts floats, not frames.
                 float[] chunk = new float[channels * 4096];
                 int n;

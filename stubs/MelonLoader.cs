@@ -66,7 +66,7 @@ namespace MelonLoader
 
         public static MelonPreferences_Category CreateCategory(string identifier, string display_name)
         {
-            var category = new MelonPreferences_Category(identifier, display_name);
+            var category = new MelonPreferences_Category(identifier);
             Categories.Add(category);
             return category;
         }
@@ -101,13 +101,8 @@ namespace MelonLoader
     {
         internal readonly List<MelonPreferences_Entry> Entries = new List<MelonPreferences_Entry>();
         public string Identifier { get; }
-        public string DisplayName { get; }
 
-        internal MelonPreferences_Category(string identifier, string displayName)
-        {
-            Identifier = identifier;
-            DisplayName = displayName;
-        }
+        internal MelonPreferences_Category(string identifier) => Identifier = identifier;
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name)
         {

@@ -77,7 +77,6 @@ internal sealed class Game : IDisposable
     private readonly TempDir _dir = new TempDir();
 
     public string Root => _dir.Root;
-    public string Music => _dir.Music;
 
     public Game()
     {
