@@ -202,7 +202,7 @@ namespace CustomMusic
                 bw.Write(dataLen);
 
                 byte[] chunk = new byte[16 * 1024];
-                int total = audio.Samples.Length;
+                int total = frames;
                 int pos = 0;
                 while (pos < total)
                 {

@@ -131,8 +131,9 @@ namespace CustomMusic
                 MelonLogger.Warning($"{Tag} MCI play failed: {Describe(rc)}");
                 return;
             }
+            // Only a rewound track starts at 0; a paused one keeps its position.
+            if (Mode == "stopped") PositionMs = 0;
             Mode = "playing";
-            PositionMs = 0;
             _nextPoll = 0f;
         }
 
