@@ -1,8 +1,4 @@
-using HarmonyLib;
-using UnityEngine;
 using MelonLoader;
-using System;
-using UnityEngine.UI;
 
 namespace CustomMusic
 {

@@ -1,13 +1,9 @@
-using HarmonyLib;
-using UnityEngine;
 using MelonLoader;
 using System;
 using System.IO;
 using System.Text;
-using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using UnityEngine.UI;
 
 namespace CustomMusic
 {

@@ -10,7 +10,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Il2Cpp;
-using Il2CppTMPro;
 
 namespace CustomMusic
 {
