@@ -98,22 +98,22 @@ namespace CustomMusic
                 var resourceName = "CustomMusic.libs." + requested + ".dll";
 
                 // Serve the embedded bytes first, then fall back to probing on disk.
-                using (Stream strm = asm.GetManifestResourceStream(resourceName))
+                using (Stream stream = asm.GetManifestResourceStream(resourceName))
                 {
-                    if (strm != null)
+                    if (stream != null)
                     {
-                        var bytesLen = new byte[strm.Length];
+                        var bytes = new byte[stream.Length];
                         int offset = 0;
                         // Stream.Read may return fewer bytes than asked, so this loops until the
                         // buffer is full or the stream ends.
-                        while (offset < bytesLen.Length)
+                        while (offset < bytes.Length)
                         {
-                            int read = strm.Read(bytesLen, offset, bytesLen.Length - offset);
+                            int read = stream.Read(bytes, offset, bytes.Length - offset);
                             if (read <= 0) break;
                             offset += read;
                         }
-                        MelonLogger.Msg($"{Tag} successfully loaded embedded '{requested}' ({bytesLen.Length} bytes)");
-                        return Assembly.Load(bytesLen);
+                        MelonLogger.Msg($"{Tag} successfully loaded embedded '{requested}' ({bytes.Length} bytes)");
+                        return Assembly.Load(bytes);
                     }
                 }
 
@@ -665,11 +665,11 @@ namespace CustomMusic
             _playbackActive = false;
             CassetteSfx.PlayInsert();
 
-            float remainingDelay = CassetteSfx.GetInsertDuration();
+            float delay = CassetteSfx.GetInsertDuration();
             // Set here and again in DelayedPlay when playback actually starts.
             _playStartedAt = UnityEngine.Time.unscaledTime;
 
-            MelonCoroutines.Start(DelayedPlay(remainingDelay));
+            MelonCoroutines.Start(DelayedPlay(delay));
         }
 
         private static int PickPrev()
@@ -719,7 +719,7 @@ namespace CustomMusic
                 }
             }
             // Last resort: the first file not marked bad, which may be the current one.
-            for (int i = 0; i < n; i++) // last resort: first file not known broken
+            for (int i = 0; i < n; i++)
                 if (!Bad.Contains(TrackLibrary.Files[i])) return i;
             return -1;
         }
