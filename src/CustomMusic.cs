@@ -173,10 +173,9 @@ namespace CustomMusic
             using (BinaryWriter bw = new BinaryWriter(fs, Encoding.ASCII))
             {
                 int channels = audio.Channels;
-                int f = audio.Samples.Length;                 // total float count
-                int frames = (f / channels) * channels;       // whole frames only
+                int sampleCount = audio.Samples.Length / channels * channels; // whole frames only
 
-                int dataLen = frames * 2;
+                int dataLen = sampleCount * 2;
 
                 // RIFF header 44 bytes, written ONCE before the stream loop.
                 bw.Write(Encoding.ASCII.GetBytes("RIFF"));
@@ -198,13 +197,12 @@ namespace CustomMusic
                 bw.Write(dataLen);
 
                 byte[] chunk = new byte[16 * 1024];
-                int total = frames;
                 int pos = 0;
-                while (pos < total)
+                while (pos < sampleCount)
                 {
                     // At most 8192 samples per pass, so n * 2 bytes always fits the 16 KiB chunk
                     // buffer.
-                    int n = Math.Min(8192, total - pos);
+                    int n = Math.Min(8192, sampleCount - pos);
                     for (int i = 0; i < n; i++)
                     {
                         float s = audio.Samples[pos + i];
@@ -410,7 +408,7 @@ namespace CustomMusic
                     if (Encoding.ASCII.GetString(fmt) != "WAVE")
                         return 0f;
 
-                    int bytesPerSec = 0;
+                    int sampleRate = 0;
                     int align = 0;
                     int dataLen = 0;
 
@@ -431,7 +429,7 @@ namespace CustomMusic
                         {
                             br.ReadInt16(); // wFormatTag
                             br.ReadInt16(); // nChannels
-                            bytesPerSec = br.ReadInt32();
+                            sampleRate = br.ReadInt32();
                             br.ReadInt32(); // nAvgBytesPerSec unused
                             align = br.ReadInt16();
                         }
@@ -447,8 +445,8 @@ namespace CustomMusic
                         fs.Position = Math.Min(next, fs.Length);
                     }
 
-                    if (bytesPerSec > 0 && align > 0 && dataLen > 0)
-                        return (float)dataLen / (float)(bytesPerSec * align);
+                    if (sampleRate > 0 && align > 0 && dataLen > 0)
+                        return (float)dataLen / (sampleRate * align);
                 }
             }
             catch { }
