@@ -64,34 +64,33 @@ namespace CustomMusic
                 return false;
             }
 
-            var p = MciPath(path);
             // Quoted so spaces in the path don't split the MCI command.
-            string f = "\"" + p + "\"";
+            string quotedPath = "\"" + MciPath(path) + "\"";
             string pref = string.IsNullOrEmpty(preferredType) ? "waveaudio" : preferredType;
 
             // open by the preferred type first, then by the other declared type, then let MCI
             // auto-detect as a last resort.
-            int rc = Send($"open {f} type {pref} alias {Alias}");
+            int rc = Send($"open {quotedPath} type {pref} alias {Alias}");
             string lastErr = rc == 0 ? null : Describe(rc);
             // Each retry skips a type already tried and first closes the alias so the name is free
             // for the next open.
             if (rc != 0 && pref != "waveaudio")
             {
                 Send("close cm_track");
-                rc = Send("open " + f + " type waveaudio alias cm_track");
+                rc = Send("open " + quotedPath + " type waveaudio alias cm_track");
                 // pref tracks the type that actually opened, and ends up in DeviceType.
                 if (rc != 0) lastErr = Describe(rc); else pref = "waveaudio";
             }
             if (rc != 0 && pref != "mpegvideo")
             {
                 Send("close cm_track");
-                rc = Send("open " + f + " type mpegvideo alias cm_track");
+                rc = Send("open " + quotedPath + " type mpegvideo alias cm_track");
                 if (rc != 0) lastErr = Describe(rc); else pref = "mpegvideo";
             }
             if (rc != 0)
             {
                 Send("close cm_track");
-                rc = Send("open " + f + " alias cm_track");
+                rc = Send("open " + quotedPath + " alias cm_track");
                 if (rc != 0) lastErr = Describe(rc); else pref = "auto";
             }
             if (rc != 0)
@@ -210,11 +209,11 @@ namespace CustomMusic
             float g = Mathf.Clamp01(volume01);
             // setaudio takes 0 to 1000, so 0.5 gives 500. Changes smaller than one step are not
             // resent.
-            int pct = (int)Math.Round(g * 1000f);
-            if (pct == _lastVolume) return;
-            _lastVolume = pct;
+            int level = (int)Math.Round(g * 1000f);
+            if (level == _lastVolume) return;
+            _lastVolume = level;
 
-            int rc = Send($"setaudio {Alias} volume to {pct}");
+            int rc = Send($"setaudio {Alias} volume to {level}");
             // Warned once per open, and only for mpegvideo.
             if (rc != 0 && VolumeSupported && DeviceType == "mpegvideo")
             {
