@@ -322,13 +322,13 @@ public static class MusicPanel
         var mp = UnityEngine.Object.Instantiate(panelTpl, settings.transform, false);
         _buildingPanel = mp;
         mp.name = "CustomMusicSettings";
-        var tpRt = panelTpl.GetComponent<RectTransform>();
-        var artRt = mp.GetComponent<RectTransform>();
-        artRt.anchorMin = tpRt.anchorMin;
-        artRt.anchorMax = tpRt.anchorMax;
-        artRt.pivot = tpRt.pivot;
-        artRt.sizeDelta = new Vector2(340.16f, 433.31f);
-        artRt.anchoredPosition = new Vector2(-2.98f, 1.32f);
+        var tplRt = panelTpl.GetComponent<RectTransform>();
+        var panelRt = mp.GetComponent<RectTransform>();
+        panelRt.anchorMin = tplRt.anchorMin;
+        panelRt.anchorMax = tplRt.anchorMax;
+        panelRt.pivot = tplRt.pivot;
+        panelRt.sizeDelta = new Vector2(340.16f, 433.31f);
+        panelRt.anchoredPosition = new Vector2(-2.98f, 1.32f);
 
         // The stock panel's content is stripped from the clone. The loop runs backwards because
         // each removal shifts the later indices down. DestroyImmediate makes childCount drop right
@@ -338,8 +338,8 @@ public static class MusicPanel
 
         // The settings header text is the preferred label template. Otherwise any TextMeshPro
         // under the settings plate is used, inactive ones included.
-        var labFn = settings.transform.Find("SettingsLabel/SettingsText");
-        var labelTpl = (labFn != null) ? labFn.gameObject : null;
+        var headerLabel = settings.transform.Find("SettingsLabel/SettingsText");
+        var labelTpl = (headerLabel != null) ? headerLabel.gameObject : null;
         if (labelTpl == null)
         {
             var tmp = settings.GetComponentInChildren<TextMeshProUGUI>(true);
